@@ -1,5 +1,6 @@
 using System.IO;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Dispatcher;
@@ -21,7 +22,7 @@ namespace com.quadaro.services.security.client
         /// Keyed by account number. An entry whose ID is Guid.Empty counts as logged off and is
         /// replaced on the next lookup.
         /// </summary>
-        private static Dictionary<int, SecuritySession> sessions = new Dictionary<int, SecuritySession>();
+        private static IDictionary<int, SecuritySession> sessions = new ConcurrentDictionary<int, SecuritySession>();
         private static object lck = new Object();
 
         /// <summary>
@@ -244,8 +245,9 @@ namespace com.quadaro.services.security.client
         
         private static SecuritySession getNewSecuritySession(int fdcnid)
         {
-            // Callers already hold lck. Monitor locks are reentrant, so this does not deadlock.
-            lock (lck) // lock to prevent multiple login attempts from same machine
+            // Callers already hold their T's lck. This lock is shared by every T, so two Ts don't
+            // log in one account and write its credential file at once.
+            lock (LoginLock.lck) // lock to prevent multiple login attempts from same machine
             {
                 // One credential file per account, e.g. account 42 uses SEC42.trad.
                 string credentialFile = string.Format("SEC{0}.trad", fdcnid);
@@ -296,6 +298,11 @@ namespace com.quadaro.services.security.client
             else
                 throw new Exception("No Session Created");
         }
+    }
+
+    static class LoginLock
+    {
+        internal static object lck = new Object();
     }
 
     class SessionEndpointBehavior : IEndpointBehavior
