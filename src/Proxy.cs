@@ -122,14 +122,11 @@ namespace com.quadaro.services.security.client
         }
         private static SecuritySession getNewSession(Credential credential)
         {
-            SecuritySession session = null;
-
             using (SecurityServiceClient client = new SecurityServiceClient())
             {
                 try
                 {
-                    session = client.Login(credential);
-                    return session;
+                    return client.Login(credential);
                 }
                 catch (Exception ex)
                 {
@@ -179,8 +176,6 @@ namespace com.quadaro.services.security.client
         /// <returns></returns>
         public static SecuritySession getSecuritySession(int fdcnid)
         {
-            SecuritySession session = null;
-
             // read before write to improve performance
             if (!sessions.ContainsKey(fdcnid) || sessions[fdcnid].SecuritySession_ID.Equals(Guid.Empty))
             {
@@ -190,14 +185,12 @@ namespace com.quadaro.services.security.client
                     // Re-checked under the lock because another thread may have created the
                     // session since the first check.
                     if (!sessions.ContainsKey(fdcnid) || sessions[fdcnid].SecuritySession_ID.Equals(Guid.Empty))
-                        session = _getSecuritySession(fdcnid);
+                        _getSecuritySession(fdcnid);
                 }
             }
             
             // The entry exists here, either from before or just added above.
-            session = sessions[fdcnid];
-
-            return session;
+            return sessions[fdcnid];
         }
         
        
@@ -219,7 +212,7 @@ namespace com.quadaro.services.security.client
                 {
                     if (sessions.ContainsKey(fdcnid))
                     {
-                        session = (SecuritySession)sessions[fdcnid];
+                        session = sessions[fdcnid];
 
                         try
                         {
